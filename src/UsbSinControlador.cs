@@ -1,0 +1,6 @@
+namespace Apex.Agente;
+
+/// <summary>
+/// One USB device without its driver: make, name and the download for it.
+/// </summary>
+public sealed record UsbSinControlador(string Marca, string Nombre, string Descarga);
