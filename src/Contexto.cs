@@ -24,6 +24,9 @@ internal sealed class Contexto : ApplicationContext
         escaner = new Escaner();
         trabajador = new Trabajador(config, api, escaner);
         ventana = new Ventana(config, api, trabajador);
+        // Crea el formulario desde este hilo, a propósito: así las llamadas BeginInvoke
+        // de Trabajador y Actualizador sí pueden entregar su resultado en el formulario.
+        _ = ventana.Handle;
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Abrir", null, (_, _) => Mostrar());
@@ -69,9 +72,6 @@ internal sealed class Contexto : ApplicationContext
         actualizador.CerrarParaActualizar += () => ventana.BeginInvokeSeguro(Salir);
         actualizador.Iniciar();
 
-        // Crea el formulario desde este hilo, a propósito: así las llamadas BeginInvoke
-        // de Trabajador y Actualizador sí pueden entregar su resultado en el formulario.
-        _ = ventana.Handle;
         // An unlinked agent always opens its window, even when started minimized, because linking
         // has to be done there.
         if (!minimizado || !config.Vinculado) Mostrar();

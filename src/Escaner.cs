@@ -138,7 +138,7 @@ public sealed class Escaner : IDisposable
         try
         {
             // Versiones recientes del SDK traen el arranque directo.
-            var m = typeof(ScanningContext).GetMethod("SetUpWin32Worker", BindingFlags.Public | BindingFlags.Instance, []);
+            var m = typeof(ScanningContext).GetMethod("SetUpWin32Worker", BindingFlags.Public | BindingFlags.Instance, null, [], null);
             // Instance method first. The static fallback below is only searched when this lookup
             // finds nothing.
             if (m != null)
@@ -150,7 +150,7 @@ public sealed class Escaner : IDisposable
             // así que se busca entre los tipos cargados.
             foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
                 foreach (var t in SafeTypes(a))
-                    if (t.GetMethod("SetUpWin32Worker", BindingFlags.Public | BindingFlags.Static, [typeof(ScanningContext)]) is { } m2)
+                    if (t.GetMethod("SetUpWin32Worker", BindingFlags.Public | BindingFlags.Static, null, [typeof(ScanningContext)], null) is { } m2)
                     {
                         m2.Invoke(null, [contexto]);
                         return;

@@ -241,7 +241,9 @@ public static class Lector
         RedirectStandardInput = true,
         RedirectStandardOutput = true,
         RedirectStandardError = true,
+#if NET
         StandardInputEncoding = new UTF8Encoding(false),
+#endif
         StandardOutputEncoding = new UTF8Encoding(false),
         StandardErrorEncoding = new UTF8Encoding(false),
         WorkingDirectory = AppContext.BaseDirectory

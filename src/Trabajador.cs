@@ -89,6 +89,7 @@ public sealed class Trabajador : IDisposable
             JsonElement json;
             try
             {
+                var codigo = config.Codigo;
                 var r = await api.Latido(DatosLatido());
                 json = r.Json;
 
@@ -104,12 +105,16 @@ public sealed class Trabajador : IDisposable
 
                 fallosSeguidos = 0;
                 var espera = Segundos(json, EsperaPorOmision);
+                auditarCada = json.TryGetProperty("auditar", out var au) && au.ValueKind == JsonValueKind.Number ? au.GetInt32() : 0;
 
                 if (!json.TryGetProperty("vinculado", out var vinculado) || vinculado.ValueKind != JsonValueKind.True)
                 {
                     // The server is the source of truth on linking: an unlinked reply wipes the
-                    // local identity and saves it.
-                    config.Codigo = ""; config.Nombre = ""; config.Email = ""; config.Horario = null; config.Guardar();
+                    // local identity and saves it, unless the window linked while this heartbeat was under way.
+                    if (config.Codigo == codigo)
+                    {
+                        config.Codigo = ""; config.Nombre = ""; config.Email = ""; config.Horario = null; config.Guardar();
+                    }
                     Avisar(false, false, "No estás vinculado",
                         "Abre Califícame con tu correo en «Conectar esta computadora».");
                 }
