@@ -26,6 +26,7 @@ public abstract class Prueba : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Raiz, "local"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Raiz, "movil"));
         Environment.SetEnvironmentVariable("ESCANERES_SIMULADOS", Escaneres);
+        Directory.CreateDirectory(Raiz);
     }
 
     private readonly HttpClient http = new();
