@@ -26,6 +26,8 @@ public abstract class Prueba : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Raiz, "local"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Raiz, "movil"));
         Environment.SetEnvironmentVariable("ESCANERES_SIMULADOS", Escaneres);
+        // Nothing in a test may reach the real server.
+        Environment.SetEnvironmentVariable("CALIFICAME_SERVIDOR", "http://127.0.0.1:1");
         Directory.CreateDirectory(Raiz);
     }
 

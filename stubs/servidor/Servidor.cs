@@ -94,10 +94,18 @@ public sealed class Servidor : IDisposable
             }
 
             var bytes = Encoding.UTF8.GetBytes(respuesta?.ToJsonString() ?? "{}");
-            c.Response.StatusCode = estado;
-            c.Response.ContentType = "application/json; charset=utf-8";
-            c.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            c.Response.Close();
+            try
+            {
+                c.Response.StatusCode = estado;
+                c.Response.ContentType = "application/json; charset=utf-8";
+                c.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                c.Response.Close();
+            }
+            catch (Exception e) when (e is ObjectDisposedException or HttpListenerException or IOException)
+            {
+                // Mono's listener already answered it (a POST without Content-Length gets 411), or the
+                // client left: the next request is still served.
+            }
         }
     }
 
