@@ -80,7 +80,7 @@ public sealed class Cola
                 File.Delete(f);
 
             if (r.Ok)
-                Enviada?.Invoke(p, Texto(r.Json, "estado") ?? "recibida", Texto(r.Json, "matricula"), Texto(r.Json, "detalle"));
+                Enviada?.Invoke(p, Texto(r.Json, "estado") ?? "", Texto(r.Json, "matricula"), Texto(r.Json, "detalle"));
             else
                 Enviada?.Invoke(p, "rechazada", null, r.Error);
         }

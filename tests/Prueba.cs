@@ -59,9 +59,9 @@ public abstract class Prueba : IDisposable
     /// <summary>Lo que el docente hace en la web, como curl.</summary>
     protected async Task<JsonNode> Docente(string ruta, object? cuerpo = null)
     {
-        var r = cuerpo == null && !ruta.EndsWith("siguiente") && !ruta.EndsWith("terminar")
+        var r = cuerpo == null
             ? await http.GetAsync(Url + ruta)
-            : await http.PostAsync(Url + ruta, new StringContent(JsonSerializer.Serialize(cuerpo ?? new { }), Encoding.UTF8));
+            : await http.PostAsync(Url + ruta, new StringContent(JsonSerializer.Serialize(cuerpo), Encoding.UTF8));
         return JsonNode.Parse(await r.Content.ReadAsStringAsync())!;
     }
 

@@ -64,9 +64,9 @@ public sealed class TrabajadorPruebas : Prueba
 
         await Pedido(id, p => Hojas(p, 1, "esperando"));
         Assert.Single(Directory.GetFiles(cristal));
-        await Docente($"/docente/pedidos/{id}/siguiente");
+        await Docente($"/docente/pedidos/{id}/siguiente", new { });
         await Pedido(id, p => Hojas(p, 2, "esperando") && (long?)p["atendidas"] == 2);
-        await Docente($"/docente/pedidos/{id}/terminar");
+        await Docente($"/docente/pedidos/{id}/terminar", new { });
         await Pedido(id, p => (string?)p["estado"] == "terminado");
     }
 
@@ -84,7 +84,7 @@ public sealed class TrabajadorPruebas : Prueba
         // Originals of sheets 1, 3, … go for audit.
         Assert.Equal(new bool?[] { true, false, true }, p["hojas"]!.AsArray().Select(h => (bool?)h!["original"]));
         Assert.Equal(new long?[] { 1, 2, 3 }, p["hojas"]!.AsArray().Select(h => (long?)h!["numero"]));
-        await Docente($"/docente/pedidos/{id}/siguiente");
+        await Docente($"/docente/pedidos/{id}/siguiente", new { });
         await Pedido(id, p => (string?)p["detalle"] == "No hay hojas en el alimentador.");
     }
 
