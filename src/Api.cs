@@ -68,15 +68,17 @@ public sealed class Api(Config config) : IDisposable
             JsonElement json = default;
             try { json = JsonSerializer.Deserialize<JsonElement>(texto); } catch (JsonException) { }
 
-            string? error = null;
-            if (!r.IsSuccessStatusCode)
-                error = json.ValueKind == JsonValueKind.Object && json.TryGetProperty("error", out var e) &&
-                        e.ValueKind == JsonValueKind.String
-                    ? e.GetString()
-                    : $"{(int)r.StatusCode} {r.ReasonPhrase}";
+            var error = r.IsSuccessStatusCode ? null : Texto(json, "error") ?? $"{(int)r.StatusCode} {r.ReasonPhrase}";
             return new Respuesta(r.IsSuccessStatusCode, json, error);
         }
     }
+
+    /// <summary>Un campo de texto de la respuesta; null si falta o no es texto.</summary>
+    internal static string? Texto(JsonElement json, string nombre) =>
+        json.ValueKind == JsonValueKind.Object && json.TryGetProperty(nombre, out var v) &&
+        v.ValueKind == JsonValueKind.String
+            ? v.GetString()
+            : null;
 
     public void Dispose() => http.Dispose();
 }

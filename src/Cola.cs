@@ -80,7 +80,7 @@ public sealed class Cola
                 File.Delete(f);
 
             if (r.Ok)
-                Enviada?.Invoke(p, Texto(r.Json, "estado") ?? "", Texto(r.Json, "matricula"), Texto(r.Json, "detalle"));
+                Enviada?.Invoke(p, Api.Texto(r.Json, "estado") ?? "", Api.Texto(r.Json, "matricula"), Api.Texto(r.Json, "detalle"));
             else
                 Enviada?.Invoke(p, "rechazada", null, r.Error);
         }
@@ -89,10 +89,4 @@ public sealed class Cola
     private static string Ruta(Pendiente p, string final) => Path.Combine(Carpeta, p.Uid + final);
 
     private static byte[]? Leer(string ruta) => File.Exists(ruta) ? File.ReadAllBytes(ruta) : null;
-
-    private static string? Texto(JsonElement json, string nombre) =>
-        json.ValueKind == JsonValueKind.Object && json.TryGetProperty(nombre, out var v) &&
-        v.ValueKind == JsonValueKind.String
-            ? v.GetString()
-            : null;
 }

@@ -81,7 +81,7 @@ public sealed class Escaner : IDisposable
     /// different id for the same device, for example after reconnecting. Both matches require the
     /// same driver.
     /// </summary>
-    private Dispositivo? Encontrar(Config c) =>
+    internal Dispositivo? Encontrar(Config c) =>
         vistos.FirstOrDefault(v => v.Driver.ToString() == c.EscanerDriver && v.Id == c.EscanerId) ??
         vistos.FirstOrDefault(v => v.Driver.ToString() == c.EscanerDriver && v.Nombre == c.EscanerNombre);
 

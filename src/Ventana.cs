@@ -148,8 +148,7 @@ internal sealed class Ventana : Form
             escaneres.Items.Clear();
             foreach (var d in lista)
                 escaneres.Items.Add(d);
-            var elegido = lista.FirstOrDefault(d => d.Driver.ToString() == config.EscanerDriver && d.Id == config.EscanerId);
-            if (elegido != null) escaneres.SelectedItem = elegido;
+            if (trabajador.Escaner.Encontrar(config) is { } elegido) escaneres.SelectedItem = elegido;
 
             // With no scanner at all, a USB one that lacks its driver is the likely reason.
             var faltan = lista.Count == 0 ? await Task.Run(Usb.SinControlador) : [];
