@@ -43,8 +43,11 @@ public static class Usb
             // Windows reports a problem with them.
             using var buscador = new ManagementObjectSearcher(
                 "SELECT Name, DeviceID, PNPClass, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
-            foreach (ManagementObject o in buscador.Get())
+            // The collection and each object hold COM handles until they are disposed.
+            using var resultados = buscador.Get();
+            foreach (ManagementObject o in resultados)
             {
+                using var _ = o;
                 // A missing DeviceID becomes empty and is then skipped by the USB prefix check.
                 string id = o["DeviceID"] as string ?? "";
                 if (!id.StartsWith("USB", StringComparison.OrdinalIgnoreCase)) continue; // solo USB
