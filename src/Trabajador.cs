@@ -314,7 +314,7 @@ public sealed class Trabajador : IDisposable
         }
 
         // At most 20 files per pass, oldest first; the rest wait for later heartbeats.
-        var pasos = Directory.GetFiles(dir)
+        var archivos = Directory.GetFiles(dir)
             .Where(f => f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ||
                         f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ||
                         f.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
@@ -324,7 +324,7 @@ public sealed class Trabajador : IDisposable
 
         var base_ = hojas + cola.DelPedido(pedido);
         var revisadas = 0;
-        foreach (var p in pasos)
+        foreach (var p in archivos)
         {
             ct.ThrowIfCancellationRequested();
             // Files that are still being written are skipped without counting, and are picked up
