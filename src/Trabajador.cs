@@ -86,12 +86,11 @@ public sealed class Trabajador : IDisposable
     {
         while (!ct.IsCancellationRequested)
         {
-            JsonElement json;
             try
             {
                 var codigo = config.Codigo;
                 var r = await api.Latido(DatosLatido());
-                json = r.Json;
+                var json = r.Json;
 
                 if (!r.Ok)
                 {
@@ -277,7 +276,7 @@ public sealed class Trabajador : IDisposable
             {
                 salieron++;
                 var numero = base_ + salieron;
-                Procesar(id, ruta, "Hoja " + numero.ToString(), numero);
+                Procesar(id, ruta, "Hoja " + numero, numero);
                 await cola.Enviar(api);
                 TryDelete(ruta);
 
